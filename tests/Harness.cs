@@ -1,0 +1,33 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Windows.Forms;
+using Xunit;
+
+// The windows share one X display and the program keeps per-user files, so tests run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+/// <summary>
+/// Every test class derives from this. Before any of the program's types is touched, the per-user
+/// config and data folders (licence, trial counter, autosave, previews) are pointed at a fresh
+/// temporary folder, so a test run never reads or writes the real profile.
+/// </summary>
+public abstract class IsolatedProfile
+{
+    public static readonly string Root = Path.Combine(Path.GetTempPath(), "form6252-tests-" + Guid.NewGuid().ToString("N"));
+
+    static IsolatedProfile()
+    {
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Root, "config"));
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Root, "data"));
+    }
+
+    public static IEnumerable<Control> All(Control parent)
+    {
+        foreach (Control child in parent.Controls)
+        {
+            yield return child;
+            foreach (Control inner in All(child)) yield return inner;
+        }
+    }
+}
