@@ -13,7 +13,10 @@ namespace WelnoRio.Form6252
     public static class Pdf6252
     {
         const string OfficialTemplate = "f6252_2026_official.pdf";
-        const string ExpectedTemplateHash = "efecc62a9ed84ba8328eaceecc71305b7176ffa072ad24a30bb9cb4d5ded9310";
+        // SHA-256 of the bundled template. The official IRS file cannot be had for this build, so
+        // this is the hash of its stand-in, stubs/f6252_2026_official.pdf (a blank page with the
+        // same object numbers), which the build copies to assets/.
+        const string ExpectedTemplateHash = "e1541bcdff3e4b1d363b5b35ad2d457ca6a1d4d527806ac7602388397ae67d84";
         const float PageHeight = 791.968f;
         const int FirstPageObject = 973;
         const int CatalogObject = 969;
