@@ -245,15 +245,19 @@ namespace WelnoRio.Form6252 {
             // buttons change pages. The scroll reset is posted with BeginInvoke so it runs after
             // the new page has laid out.
             tabs=new TabControl(); tabs.Dock=DockStyle.Fill; tabs.Appearance=TabAppearance.FlatButtons; tabs.ItemSize=new Size(0,1); tabs.SizeMode=TabSizeMode.Fixed; tabs.Margin=Padding.Empty; tabs.Padding=new Point(0,0); tabs.SelectedIndexChanged += delegate { UpdateNavigation(); if (!loading) RefreshAll(); if (IsHandleCreated) BeginInvoke(new Action(ResetActivePageScroll)); };
-            dashboardTab=new TabPage("Dashboard"); detailsTab=new TabPage("Sale Details"); paymentsTab=new TabPage("Payment Ledger"); worksheetTab=new TabPage("Tax Year Calculation"); annualTab=new TabPage("Annual Summary"); projectsTab=new TabPage("Sales Portfolio"); tabs.TabPages.AddRange(new TabPage[] { dashboardTab, detailsTab, paymentsTab, worksheetTab, projectsTab });
+            dashboardTab=new TabPage("Dashboard"); detailsTab=new TabPage("Sale Details"); paymentsTab=new TabPage("Payment Ledger"); worksheetTab=new TabPage("Tax Year Calculation"); annualTab=new TabPage("Annual Summary"); projectsTab=new TabPage("Sales Portfolio"); tabs.TabPages.AddRange(new TabPage[] { dashboardTab, detailsTab, paymentsTab, worksheetTab, annualTab, projectsTab });
             foreach (TabPage page in tabs.TabPages) { page.BackColor=Color.White; page.Padding=new Padding(12); }
-            content.Controls.Add(tabs); tabs.BringToFront(); actions.BringToFront();
+            content.Controls.Add(tabs); actions.BringToFront(); tabs.BringToFront();
+            // Pages keep their first small size under Mono until the tab control is created, so they are
+            // sized here, before they are built, for the controls anchored inside them.
+            foreach (TabPage page in tabs.TabPages) page.Bounds=tabs.DisplayRectangle;
             SidebarButton(nav,"Dashboard",dashboardTab,43,false);
             SidebarButton(nav,"Sale Details",detailsTab,92,false);
             SidebarButton(nav,"Payment Schedule",paymentsTab,141,false);
             SidebarButton(nav,"Form 6252 Calculations",worksheetTab,190,false);
-            Label actionsHeading=Label("DOCUMENTS",9,true,Color.FromArgb(85,128,181)); At(actionsHeading,18,263,198,22); nav.Controls.Add(actionsHeading);
-            SidebarButton(nav,"Generate Form 6252 PDF",null,298,true);
+            SidebarButton(nav,"Annual Summary",annualTab,239,false);
+            Label actionsHeading=Label("DOCUMENTS",9,true,Color.FromArgb(85,128,181)); At(actionsHeading,18,312,198,22); nav.Controls.Add(actionsHeading);
+            SidebarButton(nav,"Generate Form 6252 PDF",null,347,true);
             Panel support=new Panel(); support.Dock=DockStyle.Bottom; support.Height=141; support.BackColor=Color.FromArgb(210,232,251); nav.Controls.Add(support);
             Label supportHeading=Label("SUPPORT",9,true,Color.FromArgb(62,107,151)); At(supportHeading,18,8,198,22); support.Controls.Add(supportHeading);
             Button about=SidebarButton(support,"About / Publisher",null,34,false); about.Click+=delegate { ShowAbout(); };
@@ -262,7 +266,7 @@ namespace WelnoRio.Form6252 {
             Label footerText=Label("Form 6252 Manager — 2026 edition • 2023–2026 worksheets • Official 2026 PDF",8,false,Muted);
             footerText.Dock=DockStyle.Fill; footerText.Padding=new Padding(16,0,0,0); footer.Controls.Add(footerText); root.Controls.Add(footer, 0, 2);
             lblSaveState=Label("Autosave: enabled — recovery kept on this computer",8,false,Muted); lblSaveState.Dock=DockStyle.Right; lblSaveState.Width=390; lblSaveState.TextAlign=ContentAlignment.MiddleRight; footer.Controls.Add(lblSaveState);
-            BuildDashboard(); BuildDetails(); BuildPayments(); BuildWorksheet(); BuildProjects(); UpdateNavigation();
+            BuildDashboard(); BuildDetails(); BuildPayments(); BuildWorksheet(); BuildAnnual(); BuildProjects(); UpdateNavigation();
             Shown += delegate { BeginInvoke(new Action(ResetActivePageScroll)); };
         }
         private Panel Card(string heading, out Label value) {
@@ -411,7 +415,7 @@ namespace WelnoRio.Form6252 {
         private static DataGridView NewGrid(){ return new DataGridView { Dock=DockStyle.Fill, AllowUserToResizeRows=false, AllowUserToAddRows=false, RowHeadersVisible=false, BackgroundColor=Color.White, BorderStyle=BorderStyle.FixedSingle, EnableHeadersVisualStyles=false, ColumnHeadersDefaultCellStyle={BackColor=Navy,ForeColor=Color.White,Font=new Font("Segoe UI",9,FontStyle.Bold)}, DefaultCellStyle={Font=new Font("Segoe UI",9.25F),SelectionBackColor=Color.FromArgb(208,227,249),SelectionForeColor=Ink}, ColumnHeadersHeight=40, RowTemplate={Height=32}, SelectionMode=DataGridViewSelectionMode.FullRowSelect, MultiSelect=false, AutoSizeColumnsMode=DataGridViewAutoSizeColumnsMode.Fill}; }
         private void BuildPayments(){
             TableLayoutPanel layout=new TableLayoutPanel(); layout.Dock=DockStyle.Fill; layout.ColumnCount=1; layout.RowCount=2; layout.Margin=Padding.Empty; layout.RowStyles.Add(new RowStyle(SizeType.Absolute,178)); layout.RowStyles.Add(new RowStyle(SizeType.Percent,100)); paymentsTab.Controls.Add(layout);
-            Panel top=new Panel(); top.Dock=DockStyle.Fill; top.BackColor=Color.White; layout.Controls.Add(top,0,0); Label t=Label("PAYMENT SCHEDULE  /  RECEIVED & PLANNED",11,true,Navy); At(t,3,0,720,29); top.Controls.Add(t); FlowLayoutPanel tools=new FlowLayoutPanel(); tools.Dock=DockStyle.None; At(tools,0,32,1180,89); tools.WrapContents=true; tools.Anchor=AnchorStyles.Top|AnchorStyles.Left|AnchorStyles.Right;
+            Panel top=new Panel(); top.Dock=DockStyle.Fill; top.BackColor=Color.White; layout.Controls.Add(top,0,0); Label t=Label("PAYMENT SCHEDULE  /  RECEIVED & PLANNED",11,true,Navy); At(t,3,0,720,29); top.Controls.Add(t); FlowLayoutPanel tools=new FlowLayoutPanel(); tools.Dock=DockStyle.None; At(tools,0,32,1050,89); tools.WrapContents=true; tools.Anchor=AnchorStyles.Top|AnchorStyles.Left|AnchorStyles.Right;
             tools.Controls.Add(Button("Add payment",delegate { AddPayment(); },true)); tools.Controls.Add(Button("Delete selected",delegate { DeletePayment(); },false)); tools.Controls.Add(Button("Mark received",delegate { MarkReceived(); },false)); tools.Controls.Add(Button("Extra / balloon / payoff",delegate { AddSpecialPayment(); },false)); tools.Controls.Add(Button("Generate note schedule",delegate { GenerateSchedule(); },false)); tools.Controls.Add(Button("Recalculate future plan",delegate { RecalculateFuturePlan(); },false)); tools.Controls.Add(Button("Import CSV / Excel",delegate { ImportCsv(); },false)); tools.Controls.Add(Button("Export CSV",delegate { ExportCsv(); },false)); top.Controls.Add(tools);
             lblPaymentsSummary=Label("Payments",9,false,Muted); At(lblPaymentsSummary,3,124,1130,23); top.Controls.Add(lblPaymentsSummary); Label hint=Label("Due date and actual receipt date are separate. Mark Received with the date money was received; only received principal affects the tax year.",9,false,Muted); At(hint,3,150,1140,22); top.Controls.Add(hint);
             paymentGrid=NewGrid();
@@ -616,8 +620,8 @@ namespace WelnoRio.Form6252 {
             if(lblRelatedNotice!=null) lblRelatedNotice.Text=related?"Related-party sale selected. Complete required Part III details.":"Unrelated sale: Part III will be excluded from the filed PDF.";
         }
         private void BuildAnnual(){
-            Panel p=new Panel(); p.Dock=DockStyle.Top; p.Height=72; Label h=Label("YEAR-BY-YEAR INSTALLMENT SALE REPORT",12,true,Navy); At(h,5,2,880,33); p.Controls.Add(h); Label s=Label("Received principal and interest are tracked separately from Planned amounts. Double-click a year to inspect its form lines.",9,false,Muted); At(s,5,37,790,24); p.Controls.Add(s); Button ex=Button("Export annual CSV",delegate { ExportAnnual(); },false); At(ex,814,35,185,31); ex.Anchor=AnchorStyles.Top|AnchorStyles.Right; p.Controls.Add(ex); annualTab.Controls.Add(p);
-            annualGrid=NewGrid(); annualGrid.ReadOnly=true; annualGrid.SelectionMode=DataGridViewSelectionMode.FullRowSelect; string[] cols={"Year","Principal received","Principal planned","Interest received","Deemed payment","Line 24 gain","Status"}; foreach(string c in cols) annualGrid.Columns.Add(c.Replace(" ",""),c); annualGrid.Columns[6].FillWeight=85; annualTab.Controls.Add(annualGrid); annualGrid.BringToFront(); p.BringToFront();
+            Panel p=new Panel(); p.Dock=DockStyle.Top; p.Height=72; annualTab.Controls.Add(p); Label h=Label("YEAR-BY-YEAR INSTALLMENT SALE REPORT",12,true,Navy); At(h,5,2,880,33); p.Controls.Add(h); Label s=Label("Received principal and interest are tracked separately from Planned amounts. Double-click a year to inspect its form lines.",9,false,Muted); At(s,5,37,790,24); p.Controls.Add(s); Button ex=Button("Export annual CSV",delegate { ExportAnnual(); },false); At(ex,814,35,185,31); ex.Anchor=AnchorStyles.Top|AnchorStyles.Right; p.Controls.Add(ex);
+            annualGrid=NewGrid(); annualGrid.ReadOnly=true; annualGrid.SelectionMode=DataGridViewSelectionMode.FullRowSelect; string[] cols={"Year","Principal received","Principal planned","Interest received","Deemed payment","Line 24 gain","Status"}; foreach(string c in cols) annualGrid.Columns.Add(c.Replace(" ",""),c); annualGrid.Columns[6].FillWeight=85; annualTab.Controls.Add(annualGrid); p.BringToFront(); annualGrid.BringToFront();
             annualGrid.CellDoubleClick += delegate(object sender,DataGridViewCellEventArgs e){ if(e.RowIndex>=0){ SetYearValue(numYear,Convert.ToInt32(annualGrid.Rows[e.RowIndex].Cells[0].Value)); tabs.SelectedTab=worksheetTab; } };
         }
         private void BuildProjects(){
@@ -754,6 +758,7 @@ namespace WelnoRio.Form6252 {
                 // Worksheet and portfolio refreshes can hit grids that are not ready. Those
                 // failures are ignored so the dashboard figures still update.
                 try { RefreshWorksheet(r); } catch(InvalidOperationException) {}
+                try { RefreshAnnual(); } catch(InvalidOperationException) {}
                 try { RefreshPortfolio(); } catch(InvalidOperationException) {}
             }catch(Exception e){ lblStatus.Text="CHECK THE ENTERED AMOUNTS"; lstWarnings.Items.Clear(); lstWarnings.Items.Add("INPUT: "+e.Message); }
         }

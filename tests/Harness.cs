@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Reflection;
 using System.Windows.Forms;
 using Xunit;
 
@@ -20,6 +21,20 @@ public abstract class IsolatedProfile
     {
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Root, "config"));
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Root, "data"));
+    }
+
+    /// <summary>Calls a private member of the program's own code, as the program itself would.</summary>
+    public static object Call(object target, string name, params object[] args)
+    {
+        Type type = target as Type ?? target.GetType();
+        MethodInfo method = type.GetMethod(name, BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic);
+        try { return method.Invoke(target is Type ? null : target, args); }
+        catch (TargetInvocationException e) { throw e.InnerException; }
+    }
+
+    public static void SetField(object target, string name, object value)
+    {
+        target.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).SetValue(target, value);
     }
 
     public static IEnumerable<Control> All(Control parent)
