@@ -37,6 +37,23 @@ public abstract class IsolatedProfile
         target.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).SetValue(target, value);
     }
 
+    /// <summary>What Load example does once its prompt is answered Yes.</summary>
+    public static WelnoRio.Form6252.MainWindow WindowWithSample()
+    {
+        var window = new WelnoRio.Form6252.MainWindow();
+        var sale = WelnoRio.Form6252.TaxCalculator.Sample();
+        SetField(window, "model", sale);
+        Field<List<WelnoRio.Form6252.SaleProject>>(window, "portfolioSales").Add(sale);
+        Call(window, "PopulateInputs");
+        Call(window, "RefreshAll");
+        return window;
+    }
+
+    public static T Field<T>(object target, string name)
+    {
+        return (T)target.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(target);
+    }
+
     public static IEnumerable<Control> All(Control parent)
     {
         foreach (Control child in parent.Controls)
