@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Reflection;
 using System.Windows.Forms;
+using WelnoRio.Form6252;
 using Xunit;
 
 // The windows share one X display and the program keeps per-user files, so tests run one at a time.
@@ -38,12 +39,12 @@ public abstract class IsolatedProfile
     }
 
     /// <summary>What Load example does once its prompt is answered Yes.</summary>
-    public static WelnoRio.Form6252.MainWindow WindowWithSample()
+    public static MainWindow WindowWithSample()
     {
-        var window = new WelnoRio.Form6252.MainWindow();
-        var sale = WelnoRio.Form6252.TaxCalculator.Sample();
+        var window = new MainWindow();
+        var sale = TaxCalculator.Sample();
         SetField(window, "model", sale);
-        Field<List<WelnoRio.Form6252.SaleProject>>(window, "portfolioSales").Add(sale);
+        Field<List<SaleProject>>(window, "portfolioSales").Add(sale);
         Call(window, "PopulateInputs");
         Call(window, "RefreshAll");
         return window;

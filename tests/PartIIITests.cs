@@ -4,7 +4,7 @@ using Xunit;
 
 public class PartIIITests : IsolatedProfile
 {
-    static SaleProject Related(string exceptionCode = "", string disposalDate = "2026-06-01")
+    internal static SaleProject Related(string exceptionCode = "", string disposalDate = "2026-06-01")
     {
         SaleProject sale = TaxCalculator.Sample();
         sale.relatedParty = true;

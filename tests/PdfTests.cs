@@ -48,12 +48,7 @@ public class PdfTests : IsolatedProfile
     [Fact]
     public void RelatedPartySecondDispositionFillsPartIII()
     {
-        SaleProject sale = TaxCalculator.Sample();
-        sale.relatedParty = true;
-        sale.relatedPartyName = "Related Buyer LLC";
-        sale.relatedPartyAddress = "1 Main St";
-        sale.relatedPartyTin = "12-3456789";
-        sale.relatedDispositions.Add(new RelatedPartyDisposition { year = 2026, secondDisposition = true, disposalDate = "2026-06-01", cumulativeAmountRealized = 200000m });
+        SaleProject sale = PartIIITests.Related();
         AnnualResult result = TaxCalculator.Calculate(sale, 2026);
         Assert.True(result.Valid, string.Join("; ", result.Errors));
 
