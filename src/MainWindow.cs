@@ -755,7 +755,7 @@ namespace WelnoRio.Form6252 {
                 // empty. This replaces the validation list with a start prompt instead of errors.
                 bool emptyProject=model.salePrice==0M && string.IsNullOrWhiteSpace(model.seller) && string.IsNullOrWhiteSpace(model.property) && model.payments.Count==0;
                 if (emptyProject) { lblCurrentSale.Text="New sale — enter details to begin"; lblStatus.Text="READY FOR A NEW SALE"; lstWarnings.Items.Clear(); lstWarnings.Items.Add("Start on Sale Details. Load Example is optional and never loads automatically."); }
-                // Worksheet and portfolio refreshes can hit grids that are not ready. Those
+                // Worksheet, annual and portfolio refreshes can hit grids that are not ready. Those
                 // failures are ignored so the dashboard figures still update.
                 try { RefreshWorksheet(r); } catch(InvalidOperationException) {}
                 try { RefreshAnnual(); } catch(InvalidOperationException) {}

@@ -38,11 +38,10 @@ public abstract class IsolatedProfile
         target.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).SetValue(target, value);
     }
 
-    /// <summary>What Load example does once its prompt is answered Yes.</summary>
-    public static MainWindow WindowWithSample()
+    /// <summary>What Load example does with its sale once its prompt is answered Yes.</summary>
+    public static MainWindow WindowWith(SaleProject sale)
     {
         var window = new MainWindow();
-        var sale = TaxCalculator.Sample();
         SetField(window, "model", sale);
         Field<List<SaleProject>>(window, "portfolioSales").Add(sale);
         Call(window, "PopulateInputs");

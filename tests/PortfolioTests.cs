@@ -41,7 +41,7 @@ public class PortfolioTests : IsolatedProfile
         string recovery = Path.Combine(Root, "data", "WelnoRio", "Form6252Manager", "Edition2026", "autosave.poi6252");
         try
         {
-            using (MainWindow window = WindowWithSample())
+            using (MainWindow window = WindowWith(TaxCalculator.Sample()))
                 Assert.True((bool)Call(window, "TryAutoSave", false));
             PortfolioFile snapshot = Serializer().Deserialize<PortfolioFile>(File.ReadAllText(recovery, Encoding.UTF8));
             Assert.Equal("POI-6252-PORTFOLIO", snapshot.product);

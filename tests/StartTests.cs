@@ -35,13 +35,10 @@ public class StartTests : IsolatedProfile
     {
         // No recovery file, so showing the window asks nothing.
         if (Directory.Exists(Path.Combine(Root, "data"))) Directory.Delete(Path.Combine(Root, "data"), true);
-        using (var window = new MainWindow())
+        var sale = new SaleProject { sold = "2024-03-01", firstDue = "2024-04-01", salePrice = 100000m, basis = 60000m, downPayment = 20000m, termMonths = 30 };
+        sale.payments = TaxCalculator.GenerateSchedule(sale);
+        using (MainWindow window = WindowWith(sale))
         {
-            var sale = new SaleProject { sold = "2024-03-01", firstDue = "2024-04-01", salePrice = 100000m, basis = 60000m, downPayment = 20000m, termMonths = 30 };
-            sale.payments = TaxCalculator.GenerateSchedule(sale);
-            SetField(window, "model", sale);
-            Call(window, "PopulateInputs");
-            Call(window, "RefreshAll");
             window.Show();
             Application.DoEvents();
 

@@ -28,7 +28,7 @@ public class WindowTests : IsolatedProfile
     [Fact]
     public void LedgerRowsAddAndReceivedPrincipalLowersTheBalance()
     {
-        using (MainWindow window = WindowWithSample())
+        using (MainWindow window = WindowWith(TaxCalculator.Sample()))
         {
             DataGridView grid = Field<DataGridView>(window, "paymentGrid");
             Assert.Equal(300000m.ToString("N2"), grid.Rows[1].Cells[8].Value);
@@ -50,7 +50,7 @@ public class WindowTests : IsolatedProfile
     [Fact]
     public void WorksheetExplainsTheSelectedLineForTheChosenYear()
     {
-        using (MainWindow window = WindowWithSample())
+        using (MainWindow window = WindowWith(TaxCalculator.Sample()))
         {
             DataGridView worksheet = Field<DataGridView>(window, "worksheetGrid");
             DataGridViewRow line19 = worksheet.Rows.Cast<DataGridViewRow>().Single(r => (string)r.Cells[0].Value == "19");
@@ -67,7 +67,7 @@ public class WindowTests : IsolatedProfile
     [Fact]
     public void PartIIIEditorStoresEachYearsDisposition()
     {
-        using (MainWindow window = WindowWithSample())
+        using (MainWindow window = WindowWith(TaxCalculator.Sample()))
         {
             Field<CheckBox>(window, "chkRelated").Checked = true;
             Field<TextBox>(window, "txtRPName").Text = "Related Buyer LLC";
