@@ -74,9 +74,10 @@ namespace WelnoRio.Form6252
                     List<string> values = new List<string>();
                     foreach (XElement cell in row.Elements(X + "c"))
                     {
-                        // The "r" attribute is optional. A cell without it is treated as column A.
-                        int idx = Column((string)cell.Attribute("r") ?? "A1");
-                        if (idx > 150) throw new InvalidDataException("Only the first 150 spreadsheet columns are supported.");
+                        // The "r" attribute is optional. A cell without it takes the column after
+                        // the previous cell.
+                        int idx = cell.Attribute("r") == null ? values.Count : Column((string)cell.Attribute("r"));
+                        if (idx >= 150) throw new InvalidDataException("Only the first 150 spreadsheet columns are supported.");
                         while (values.Count <= idx) values.Add("");
                         string type = (string)cell.Attribute("t") ?? "";
                         string v;

@@ -127,12 +127,7 @@ namespace WelnoRio.Form6252 {
             public int DecimalPlaces;
             public decimal Value {
                 get { decimal v;
-                    // The current culture is tried first and invariant culture second. This lets a
-                    // period-decimal amount such as "1234.56" still be accepted under a
-                    // comma-decimal culture. NumberStyles.Currency also allows a currency symbol
-                    // and thousands separators.
-                    if (!decimal.TryParse(this.Text, NumberStyles.Currency, CultureInfo.CurrentCulture, out v) &&
-                        !decimal.TryParse(this.Text, NumberStyles.Currency, CultureInfo.InvariantCulture, out v))
+                    if (!TryParseAmount(this.Text, out v))
                         throw new FormatException("Enter a valid amount: '" + this.Text + "'.");
                     // Minimum defaults to 0, so negative amounts are rejected in every box unless
                     // Minimum is lowered.
@@ -143,6 +138,17 @@ namespace WelnoRio.Form6252 {
                     // whole numbers, and with 2 it uses two decimals, for example 480 versus
                     // 1,234.50.
                     this.Text = value.ToString(DecimalPlaces == 0 ? "N0" : "N" + DecimalPlaces, CultureInfo.CurrentCulture); }
+            }
+            /// <summary>
+            /// The current culture is tried first and invariant culture second. This lets a
+            /// period-decimal amount such as "1234.56" still be accepted under a comma-decimal
+            /// culture: a current group separator not followed by exactly three digits cannot be
+            /// one, so that text skips the current culture. NumberStyles.Currency also allows a
+            /// currency symbol and thousands separators.
+            /// </summary>
+            internal static bool TryParseAmount(string text, out decimal v) {
+                bool misplacedGroup = System.Text.RegularExpressions.Regex.IsMatch(text ?? "", System.Text.RegularExpressions.Regex.Escape(NumberFormatInfo.CurrentInfo.CurrencyGroupSeparator) + @"(?!\d{3}(?!\d))");
+                return (!misplacedGroup && decimal.TryParse(text, NumberStyles.Currency, CultureInfo.CurrentCulture, out v)) || decimal.TryParse(text, NumberStyles.Currency, CultureInfo.InvariantCulture, out v);
             }
             public PlainNumberBox() { this.Font = new Font("Segoe UI", 9.3F); TextAlign = HorizontalAlignment.Right; this.Text = "0.00";
                 Validating += delegate(object sender, System.ComponentModel.CancelEventArgs e){
@@ -163,10 +169,11 @@ namespace WelnoRio.Form6252 {
             CleanupOldPreviews();
             model = new SaleProject(); portfolioSales.Add(model); CreateInterface(); PopulateInputs(); RefreshAll();
             // This autosaves every 60 seconds. TryAutoSave does nothing while loading is true.
-            autosaveTimer = new Timer(); autosaveTimer.Interval = 60000; autosaveTimer.Tick += delegate { TryAutoSave(false); }; autosaveTimer.Start();
+            autosaveTimer = new Timer(); autosaveTimer.Interval = 60000; autosaveTimer.Tick += delegate { TryAutoSave(false); };
             // Recovery is offered only after the window is shown, so its message box has a visible
-            // owner.
-            Shown += delegate { BeginInvoke(new Action(OfferRecovery)); };
+            // owner. Autosave starts once the offer is answered, so a tick while it waits cannot
+            // write the blank startup sale over the recovery file.
+            Shown += delegate { BeginInvoke(new Action(delegate { OfferRecovery(); autosaveTimer.Start(); })); };
             // The timer is stopped before the final save so that a tick cannot run at the same
             // moment, and started again when the close is cancelled (for example by a failed
             // amount check), so autosave goes on. On closing, a failed save is reported to the
@@ -554,7 +561,7 @@ namespace WelnoRio.Form6252 {
             // A blank Part III amount counts as zero. Unparseable text throws, which stops
             // ReadInputs and anything that depends on it.
             decimal value; string text=field.Text.Trim(); if(text=="") return 0m;
-            if(decimal.TryParse(text,NumberStyles.Currency,CultureInfo.CurrentCulture,out value) || decimal.TryParse(text,NumberStyles.Currency,CultureInfo.InvariantCulture,out value)) return value;
+            if(PlainNumberBox.TryParseAmount(text,out value)) return value;
             throw new InvalidOperationException("Part III "+label+": please enter a valid dollar amount.");
         }
         private void ReadRelatedEditor(){
@@ -699,10 +706,10 @@ namespace WelnoRio.Form6252 {
         private void ReadInputs(){
             // The code array order must match the cboCode item order ("4", "2", "3", "1"). With no
             // selection the code defaults to "4".
-            if(loading) return; model.seller=txtSeller.Text.Trim(); model.taxpayerId=txtTaxpayerId.Text.Trim(); model.property=txtProperty.Text.Trim(); string[] codes=new[]{"4","2","3","1"}; model.propertyCode=cboCode.SelectedIndex>=0?codes[cboCode.SelectedIndex]:"4"; model.acquired=dtAcquired.Value.ToString("yyyy-MM-dd"); model.sold=dtSold.Value.ToString("yyyy-MM-dd");
+            if(loading) return; model.seller=txtSeller.Text.Trim(); model.taxpayerId=txtTaxpayerId.Text.Trim(); model.property=txtProperty.Text.Trim(); string[] codes=new[]{"4","2","3","1"}; model.propertyCode=cboCode.SelectedIndex>=0?codes[cboCode.SelectedIndex]:"4"; model.acquired=dtAcquired.Value.ToString("yyyy-MM-dd",CultureInfo.InvariantCulture); model.sold=dtSold.Value.ToString("yyyy-MM-dd",CultureInfo.InvariantCulture);
             // numMonths has zero decimals and a maximum of 480, so converting it to an int loses
             // nothing.
-            model.salePrice=AmountFor(numPrice,"Line 5 selling price"); model.assumedDebt=AmountFor(numDebt,"Line 6 buyer-assumed debt"); model.basis=AmountFor(numBasis,"Line 8 cost basis"); model.depreciation=AmountFor(numDepreciation,"Line 9 depreciation"); model.expenses=AmountFor(numExpenses,"Line 11 selling expenses"); model.recapture=AmountFor(numRecapture,"Line 12 Form 4797 recapture"); model.exclusion=AmountFor(numExclusion,"Line 15 home exclusion"); model.downPayment=AmountFor(numDown,"Closing down payment"); model.noteApr=AmountFor(numApr,"Note interest rate"); model.termMonths=Convert.ToInt32(numMonths.Value); model.firstDue=dtDue.Value.ToString("yyyy-MM-dd");
+            model.salePrice=AmountFor(numPrice,"Line 5 selling price"); model.assumedDebt=AmountFor(numDebt,"Line 6 buyer-assumed debt"); model.basis=AmountFor(numBasis,"Line 8 cost basis"); model.depreciation=AmountFor(numDepreciation,"Line 9 depreciation"); model.expenses=AmountFor(numExpenses,"Line 11 selling expenses"); model.recapture=AmountFor(numRecapture,"Line 12 Form 4797 recapture"); model.exclusion=AmountFor(numExclusion,"Line 15 home exclusion"); model.downPayment=AmountFor(numDown,"Closing down payment"); model.noteApr=AmountFor(numApr,"Note interest rate"); model.termMonths=Convert.ToInt32(numMonths.Value); model.firstDue=dtDue.Value.ToString("yyyy-MM-dd",CultureInfo.InvariantCulture);
             model.relatedParty=chkRelated.Checked; model.priceKnown=chkPriceKnown.Checked; model.complexSale=chkComplex.Checked;
             ReadRelatedEditor();
             // The tax year is read after the Part III editor has been saved, so the editor's year
@@ -714,7 +721,7 @@ namespace WelnoRio.Form6252 {
         /// A blank cell counts as zero. Text in either the current or invariant number format is
         /// accepted, and anything else throws so that ReadInputs fails.
         /// </summary>
-        private static decimal DecimalCell(object value){ if(value==null || string.IsNullOrWhiteSpace(Convert.ToString(value))) return 0M; decimal parsed; if(decimal.TryParse(Convert.ToString(value),NumberStyles.Currency,CultureInfo.CurrentCulture,out parsed)) return parsed; if(decimal.TryParse(Convert.ToString(value),NumberStyles.Currency,CultureInfo.InvariantCulture,out parsed)) return parsed; throw new Exception("Payment amount must be a valid number: "+Convert.ToString(value)); }
+        private static decimal DecimalCell(object value){ if(value==null || string.IsNullOrWhiteSpace(Convert.ToString(value))) return 0M; decimal parsed; if(PlainNumberBox.TryParseAmount(Convert.ToString(value),out parsed)) return parsed; throw new Exception("Payment amount must be a valid number: "+Convert.ToString(value)); }
         /// <summary>
         /// EndEdit commits any cell still being edited before rows are read. Every row must be
         /// planned or received, and otherwise the whole read fails with the row number. A missing
@@ -825,7 +832,7 @@ namespace WelnoRio.Form6252 {
         /// after the sale. For example, a 2021 sale with payments into 2030 produces rows 2023 to
         /// 2026. Payment dates that cannot be read are ignored when finding the last year.
         /// </summary>
-        private void RefreshAnnual(){ loading=true; annualGrid.Rows.Clear(); DateTime sale=TaxCalculator.Date(model.sold); int start=sale.Year; int last=Math.Max(start,YearValue(numYear)); foreach(PaymentRecord p in model.payments){ try{last=Math.Max(last,TaxCalculator.Date(p.date).Year);}catch{} } last=Math.Min(EditionYear,Math.Min(last,start+39));
+        private void RefreshAnnual(){ loading=true; annualGrid.Rows.Clear(); DateTime sale=TaxCalculator.Date(model.sold); int start=sale.Year; int last=Math.Max(start,YearValue(numYear)); foreach(PaymentRecord p in model.payments){ try{last=Math.Max(last,TaxCalculator.Date(p.date).Year);}catch{} } last=Math.Min(EditionYear,Math.Min(last,start+40));
             for(int y=Math.Max(start,FirstSupportedTaxYear);y<=last;y++){ AnnualResult r=TaxCalculator.Calculate(model,y); annualGrid.Rows.Add(y,TaxCalculator.Money(r.PrincipalReceived),TaxCalculator.Money(r.PrincipalPlanned),TaxCalculator.Money(r.InterestReceived),TaxCalculator.Money(r.Lines[20]),TaxCalculator.Money(r.Lines[24]),r.Valid?"Review":"Blocked"); }
             loading=false;
         }
@@ -893,8 +900,8 @@ namespace WelnoRio.Form6252 {
         /// The picker starts at the stored received date when it is in yyyy-MM-dd form, and
         /// otherwise at today. Cancelling leaves the row unchanged.
         /// </summary>
-        private void MarkReceived(){ if(paymentGrid.SelectedRows.Count<1)return; DataGridViewRow row=paymentGrid.SelectedRows[0]; using(Form dialog=new Form()) { dialog.Text="Record actual payment receipt"; dialog.StartPosition=FormStartPosition.CenterParent; dialog.FormBorderStyle=FormBorderStyle.FixedDialog; dialog.MaximizeBox=false; dialog.MinimizeBox=false; dialog.ClientSize=new Size(405,170); Label lbl=Label("Actual date the payment was received:",10,true,Navy); At(lbl,15,15,365,31); dialog.Controls.Add(lbl); DateTimePicker picker=DatePicker(); At(picker,15,54,245,30); string raw=Convert.ToString(row.Cells[5].Value); DateTime parsed; if(DateTime.TryParseExact(raw,"yyyy-MM-dd",CultureInfo.InvariantCulture,DateTimeStyles.None,out parsed)) picker.Value=parsed; else picker.Value=DateTime.Today; dialog.Controls.Add(picker); Button ok=Button("Mark Received",delegate{dialog.DialogResult=DialogResult.OK;},true); At(ok,15,112,170,33); dialog.Controls.Add(ok); Button cancel=Button("Cancel",delegate{dialog.DialogResult=DialogResult.Cancel;},false); At(cancel,190,112,110,33); dialog.Controls.Add(cancel); dialog.AcceptButton=ok; dialog.CancelButton=cancel; if(dialog.ShowDialog(this)!=DialogResult.OK) return; row.Cells[4].Value="received"; row.Cells[5].Value=picker.Value.ToString("yyyy-MM-dd"); RefreshAll(); } }
-        private void AddSpecialPayment(){ try{ReadInputs();}catch(Exception ex){Error("Correct the existing payment entries first",ex);return;} int row=paymentGrid.Rows.Add(DateTime.Today.ToString("yyyy-MM-dd"),0M,0M,"Extra principal / balloon / payoff — enter amounts","planned","","extra principal","",""); tabs.SelectedTab=paymentsTab; paymentGrid.CurrentCell=paymentGrid.Rows[row].Cells[1]; paymentGrid.BeginEdit(true); MessageBox.Show(this,"Choose Extra principal, Balloon or Payoff in the Type column. Enter the principal and interest, then use Mark received to record its actual date. Adjust any later planned installments so the ledger does not double-count principal.","Special payment",MessageBoxButtons.OK,MessageBoxIcon.Information); }
+        private void MarkReceived(){ if(paymentGrid.SelectedRows.Count<1)return; DataGridViewRow row=paymentGrid.SelectedRows[0]; using(Form dialog=new Form()) { dialog.Text="Record actual payment receipt"; dialog.StartPosition=FormStartPosition.CenterParent; dialog.FormBorderStyle=FormBorderStyle.FixedDialog; dialog.MaximizeBox=false; dialog.MinimizeBox=false; dialog.ClientSize=new Size(405,170); Label lbl=Label("Actual date the payment was received:",10,true,Navy); At(lbl,15,15,365,31); dialog.Controls.Add(lbl); DateTimePicker picker=DatePicker(); At(picker,15,54,245,30); string raw=Convert.ToString(row.Cells[5].Value); DateTime parsed; if(DateTime.TryParseExact(raw,"yyyy-MM-dd",CultureInfo.InvariantCulture,DateTimeStyles.None,out parsed)) picker.Value=parsed; else picker.Value=DateTime.Today; dialog.Controls.Add(picker); Button ok=Button("Mark Received",delegate{dialog.DialogResult=DialogResult.OK;},true); At(ok,15,112,170,33); dialog.Controls.Add(ok); Button cancel=Button("Cancel",delegate{dialog.DialogResult=DialogResult.Cancel;},false); At(cancel,190,112,110,33); dialog.Controls.Add(cancel); dialog.AcceptButton=ok; dialog.CancelButton=cancel; if(dialog.ShowDialog(this)!=DialogResult.OK) return; row.Cells[4].Value="received"; row.Cells[5].Value=picker.Value.ToString("yyyy-MM-dd",CultureInfo.InvariantCulture); RefreshAll(); } }
+        private void AddSpecialPayment(){ try{ReadInputs();}catch(Exception ex){Error("Correct the existing payment entries first",ex);return;} int row=paymentGrid.Rows.Add(DateTime.Today.ToString("yyyy-MM-dd",CultureInfo.InvariantCulture),0M,0M,"Extra principal / balloon / payoff — enter amounts","planned","","extra principal","",""); tabs.SelectedTab=paymentsTab; paymentGrid.CurrentCell=paymentGrid.Rows[row].Cells[1]; paymentGrid.BeginEdit(true); MessageBox.Show(this,"Choose Extra principal, Balloon or Payoff in the Type column. Enter the principal and interest, then use Mark received to record its actual date. Adjust any later planned installments so the ledger does not double-count principal.","Special payment",MessageBoxButtons.OK,MessageBoxIcon.Information); }
         /// <summary>
         /// The schedule is built before the prompt so the prompt can show its entry count.
         /// Confirming replaces the entire ledger.
@@ -916,7 +923,7 @@ namespace WelnoRio.Form6252 {
         /// supported year, to the latest payment or selected year, capped at the edition year and
         /// 40 years. Amounts are written with invariant culture and two decimals.
         /// </summary>
-        private void ExportAnnual(){ try{ReadInputs();SaveFileDialog s=new SaveFileDialog();s.Filter="Annual CSV report (*.csv)|*.csv";s.FileName="Form6252_Annual_"+CleanFileName(model.property)+".csv";if(s.ShowDialog(this)!=DialogResult.OK)return;StringBuilder csv=new StringBuilder("tax_year,principal_received,principal_planned,interest_received,deemed_payment,installment_gain,valid\r\n");int start=TaxCalculator.Date(model.sold).Year;int last=Math.Max(start,YearValue(numYear));foreach(PaymentRecord p in model.payments){try{last=Math.Max(last,TaxCalculator.Date(p.date).Year);}catch{}} for(int y=Math.Max(start,FirstSupportedTaxYear);y<=Math.Min(EditionYear,Math.Min(last,start+39));y++){AnnualResult r=TaxCalculator.Calculate(model,y);csv.Append(y).Append(",").Append(r.PrincipalReceived.ToString("0.00",CultureInfo.InvariantCulture)).Append(",").Append(r.PrincipalPlanned.ToString("0.00",CultureInfo.InvariantCulture)).Append(",").Append(r.InterestReceived.ToString("0.00",CultureInfo.InvariantCulture)).Append(",").Append(r.Lines[20].ToString("0.00",CultureInfo.InvariantCulture)).Append(",").Append(r.Lines[24].ToString("0.00",CultureInfo.InvariantCulture)).Append(",").Append(r.Valid?"yes":"no").Append("\r\n");}File.WriteAllText(s.FileName,csv.ToString(),new UTF8Encoding(true));MessageBox.Show(this,"Annual report exported.","CSV export");}catch(Exception ex){Error("Unable to export annual report",ex);} }
+        private void ExportAnnual(){ try{ReadInputs();SaveFileDialog s=new SaveFileDialog();s.Filter="Annual CSV report (*.csv)|*.csv";s.FileName="Form6252_Annual_"+CleanFileName(model.property)+".csv";if(s.ShowDialog(this)!=DialogResult.OK)return;StringBuilder csv=new StringBuilder("tax_year,principal_received,principal_planned,interest_received,deemed_payment,installment_gain,valid\r\n");int start=TaxCalculator.Date(model.sold).Year;int last=Math.Max(start,YearValue(numYear));foreach(PaymentRecord p in model.payments){try{last=Math.Max(last,TaxCalculator.Date(p.date).Year);}catch{}} for(int y=Math.Max(start,FirstSupportedTaxYear);y<=Math.Min(EditionYear,Math.Min(last,start+40));y++){AnnualResult r=TaxCalculator.Calculate(model,y);csv.Append(y).Append(",").Append(r.PrincipalReceived.ToString("0.00",CultureInfo.InvariantCulture)).Append(",").Append(r.PrincipalPlanned.ToString("0.00",CultureInfo.InvariantCulture)).Append(",").Append(r.InterestReceived.ToString("0.00",CultureInfo.InvariantCulture)).Append(",").Append(r.Lines[20].ToString("0.00",CultureInfo.InvariantCulture)).Append(",").Append(r.Lines[24].ToString("0.00",CultureInfo.InvariantCulture)).Append(",").Append(r.Valid?"yes":"no").Append("\r\n");}File.WriteAllText(s.FileName,csv.ToString(),new UTF8Encoding(true));MessageBox.Show(this,"Annual report exported.","CSV export");}catch(Exception ex){Error("Unable to export annual report",ex);} }
         /// <summary>
         /// The value is always wrapped in quotes, and embedded quotes are doubled. A null becomes
         /// an empty quoted field.
@@ -957,7 +964,7 @@ namespace WelnoRio.Form6252 {
         /// FromOADate. Last comes a general parse using en-US rules, so "03/04/2026" is read month
         /// first. The output is always yyyy-MM-dd, which the rest of the program expects.
         /// </summary>
-        private static string NormalizeImportedDate(string raw) { DateTime d; if(DateTime.TryParseExact(raw,"yyyy-MM-dd",System.Globalization.CultureInfo.InvariantCulture,System.Globalization.DateTimeStyles.None,out d)) return d.ToString("yyyy-MM-dd"); double oa; if(double.TryParse(raw,System.Globalization.NumberStyles.Float,System.Globalization.CultureInfo.InvariantCulture,out oa) && oa>=2 && oa<80000) return DateTime.FromOADate(oa).ToString("yyyy-MM-dd"); if(DateTime.TryParse(raw,CultureInfo.GetCultureInfo("en-US"),System.Globalization.DateTimeStyles.None,out d)) return d.ToString("yyyy-MM-dd"); throw new Exception("Unrecognized payment date: "+raw); }
+        private static string NormalizeImportedDate(string raw) { DateTime d; if(DateTime.TryParseExact(raw,"yyyy-MM-dd",System.Globalization.CultureInfo.InvariantCulture,System.Globalization.DateTimeStyles.None,out d)) return d.ToString("yyyy-MM-dd",CultureInfo.InvariantCulture); double oa; if(double.TryParse(raw,System.Globalization.NumberStyles.Float,System.Globalization.CultureInfo.InvariantCulture,out oa) && oa>=2 && oa<80000) return DateTime.FromOADate(oa).ToString("yyyy-MM-dd",CultureInfo.InvariantCulture); if(DateTime.TryParse(raw,CultureInfo.GetCultureInfo("en-US"),System.Globalization.DateTimeStyles.None,out d)) return d.ToString("yyyy-MM-dd",CultureInfo.InvariantCulture); throw new Exception("Unrecognized payment date: "+raw); }
         /// <summary>
         /// The header match trims spaces and a leading byte-order mark. Without that, a UTF-8 file
         /// with a BOM would fail to find its first column, usually "date".
@@ -1029,6 +1036,9 @@ namespace WelnoRio.Form6252 {
             Button web=Button("Visit WelnoRio.com",delegate{OpenWebsite();},true); At(web,23,294,226,36); about.Controls.Add(web);
             Button close=Button("Close",delegate{about.Close();},false); At(close,389,294,100,36); about.Controls.Add(close);
             about.AcceptButton=close; about.ShowDialog(this);
+            // A dialog shown modally is not disposed on closing, so it is released here with the
+            // fonts its labels and buttons were given and the image, which keeps its file locked.
+            foreach(Control c in about.Controls) if(c.Font!=fontMain) c.Font.Dispose(); if(icon.Image!=null) icon.Image.Dispose(); about.Dispose();
         }
         private void ShowRegistration(){
             Form dialog=new Form(); dialog.Text="Register Form 6252 Manager - 2026 Edition"; dialog.StartPosition=FormStartPosition.CenterParent; dialog.FormBorderStyle=FormBorderStyle.FixedDialog; dialog.MinimizeBox=false; dialog.MaximizeBox=false; dialog.ClientSize=new Size(585,345); dialog.BackColor=Color.White; dialog.Font=fontMain;

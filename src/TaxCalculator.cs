@@ -133,10 +133,11 @@ namespace WelnoRio.Form6252
                     + "2027 requires a newer edition.");
             if (saleYear > 2026)
                 result.Errors.Add("This edition cannot calculate installment sales occurring after 2026.");
-            // Valid years run from the sale year through 39 years after it. This matches the
-            // schedule's 480-month term limit.
-            if (year < saleYear || year > saleYear + 39)
-                result.Errors.Add("Choose a tax year from the sale year through 39 years afterward.");
+            // Valid years run from the sale year through 40 years after it. This matches the
+            // schedule's 480-month term limit, whose last payment falls in the 40th year after
+            // the sale when the note starts after the sale month.
+            if (year < saleYear || year > saleYear + 40)
+                result.Errors.Add("Choose a tax year from the sale year through 40 years afterward.");
 
             decimal[] money = { p.salePrice, p.assumedDebt, p.basis, p.depreciation,
                                 p.expenses, p.recapture, p.exclusion, p.downPayment };
@@ -710,7 +711,7 @@ namespace WelnoRio.Form6252
                 if (principal <= 0)
                     throw new Exception("Monthly installment does not amortize the note.");
                 rows.Add(new PaymentRecord {
-                    date = due.ToString("yyyy-MM-dd"),
+                    date = due.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture),
                     principal = principal,
                     interest = interest,
                     description = "Scheduled payment " + (i + 1),

@@ -39,10 +39,20 @@ public class PortfolioTests : IsolatedProfile
     public void AutosaveWritesARecoveryFileThatReadsBackAsThePortfolio()
     {
         string recovery = Path.Combine(Root, "data", "WelnoRio", "Form6252Manager", "Edition2026", "autosave.poi6252");
+        if (File.Exists(recovery)) File.Delete(recovery);
         try
         {
             using (MainWindow window = WindowWith(TaxCalculator.Sample()))
+            {
+                // Autosave waits for the window to be shown and the recovery offer to be answered.
+                System.Windows.Forms.Timer timer = Field<System.Windows.Forms.Timer>(window, "autosaveTimer");
+                Assert.False(timer.Enabled);
+                window.Show();
+                System.Windows.Forms.Application.DoEvents();
+                Assert.True(timer.Enabled);
+                window.Hide();
                 Assert.True((bool)Call(window, "TryAutoSave", false));
+            }
             PortfolioFile snapshot = Serializer().Deserialize<PortfolioFile>(File.ReadAllText(recovery, Encoding.UTF8));
             Assert.Equal("POI-6252-PORTFOLIO", snapshot.product);
             Assert.Equal(2, snapshot.sales.Count);

@@ -1,5 +1,7 @@
 using System;
+using System.Globalization;
 using System.Linq;
+using System.Threading;
 using System.Windows.Forms;
 using WelnoRio.Form6252;
 using Xunit;
@@ -23,6 +25,29 @@ public class WindowTests : IsolatedProfile
             Assert.Equal("CHECK THE ENTERED AMOUNTS", Field<Label>(window, "lblStatus").Text);
             Assert.StartsWith("INPUT: Line 8 cost basis:", Field<ListBox>(window, "lstWarnings").Items[0].ToString());
         }
+    }
+
+    [Fact]
+    public void PeriodDecimalAmountsKeepTheirValueUnderACommaDecimalCulture()
+    {
+        CultureInfo before = Thread.CurrentThread.CurrentCulture;
+        Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
+        try
+        {
+            using (var window = new MainWindow())
+            {
+                Field<TextBox>(window, "numPrice").Text = "350000.50";
+                Call(window, "RefreshAll");
+                Assert.Equal("$350,000.50", Field<Label>(window, "lblSale").Text);
+            }
+            using (MainWindow window = WindowWith(PartIIITests.Related()))
+            {
+                // The editor shows the stored line 30 amount as "200000.00"; reading it back keeps it.
+                Call(window, "ReadInputs");
+                Assert.Equal(200000m, TaxCalculator.FindRelatedDisposition(Field<SaleProject>(window, "model"), 2026, false).cumulativeAmountRealized);
+            }
+        }
+        finally { Thread.CurrentThread.CurrentCulture = before; }
     }
 
     [Fact]
